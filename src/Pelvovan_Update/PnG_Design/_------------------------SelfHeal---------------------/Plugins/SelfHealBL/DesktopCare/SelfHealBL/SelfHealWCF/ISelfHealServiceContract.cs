@@ -1,0 +1,16 @@
+using System;
+using System.ServiceModel;
+
+
+namespace SelfHealBL.SelfHealWCF
+{
+    [ServiceContract]
+    public interface ISelfHealServiceContract
+    {
+        [OperationContract]
+        bool GetPatchesByPriority(Int32 priority, string cultureFolder);
+
+        [OperationContract]
+        int LaunchSelfHeal(string fileName, string commandLine, string workDirecotry, bool waitExist);
+    }
+}
