@@ -11,7 +11,7 @@ namespace SelfHealBL
     [Export(typeof(ISelfHealConfigSettingManager))]
     public class UpdateConfigSettingMgr : ISelfHealConfigSettingManager
     {
-        const string CONFIGURATION_FILE_NAME = "Config\\UpdateSetting.config";
+        const string CONFIGURATION_FILE_NAME = "Config/UpdateSetting.config";
         const string SETTING_NODE_NAME = "SoftwareUpdateSetting";
         const string AUTO_INSTALL_UPDATES = "AutoInstallUpdates";
         const string AUTO_INSTALL_ONLY_CRITICAL_UPDATES = "AutoInstallOnlyCriticalUpdates";
