@@ -95,6 +95,8 @@ namespace SelfHealBL.Tests
 
             Assert.True(AppCore.StateManager.RequestLock(this, LockType.SelfHeal));
             Assert.Equal(0, service.LaunchSelfHeal(_updater, "manual+en-US", AppDomain.CurrentDomain.BaseDirectory, true));
+            Assert.True(AppCore.StateManager.IsLocked(LockType.SelfHeal));
+            AppCore.StateManager.ReleaseLock(LockType.SelfHeal);
 
             Assert.Equal("PATCH-2\n", File.ReadAllText(Pending));
         }

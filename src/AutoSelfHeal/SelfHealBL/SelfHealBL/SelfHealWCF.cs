@@ -38,12 +38,13 @@ namespace SelfHealBL.SelfHealWCF
             {
                 return result;
             }
-            if(AppCore.StateManager.RequestLock(this, LockType.SelfHeal))
+            bool lockTaken = AppCore.StateManager.RequestLock(this, LockType.SelfHeal);
+            if(lockTaken)
             {
                 result = Utilities.GetEixtCodeFromProgram(fileName, commandLine, workDirecotry,waitExist);
             }
 
-            if (AppCore.StateManager.IsLocked(LockType.SelfHeal))
+            if (lockTaken && AppCore.StateManager.IsLocked(LockType.SelfHeal))
             {
                 AppCore.StateManager.ReleaseLock(LockType.SelfHeal);
             }
