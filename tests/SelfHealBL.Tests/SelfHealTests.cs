@@ -1,7 +1,9 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using PELVOVANCare.Utilities.VCUtilities;
 using PELVOVANCareToolkit;
 using PELVOVANCareToolkit.App;
@@ -83,6 +85,18 @@ namespace SelfHealBL.Tests
             Assert.Equal("", File.ReadAllText(Pending));
             Assert.Equal(2, File.ReadAllLines(Path.Combine(_catalog, "installed.txt")).Length);
             Assert.False(service.GetPatchesByPriority((int)Priority.All, "en-US"));
+        }
+
+        [Fact]
+        public void AdminServiceWaitsForAnUpdaterThatPrintsMoreThanThePipeHolds()
+        {
+            File.WriteAllLines(Pending, Enumerable.Range(5000001, 4000).Select(number => "KB" + number));
+            SelfHealWCF.SelfHeal service = new SelfHealWCF.SelfHeal();
+
+            Task<int> launch = Task.Run(() => service.LaunchSelfHeal(_updater, "manual+en-US", AppDomain.CurrentDomain.BaseDirectory, true));
+
+            Assert.True(launch.Wait(60000));
+            Assert.Equal(4000, File.ReadAllLines(Path.Combine(_catalog, "installed.txt")).Length);
         }
 
         [Fact]

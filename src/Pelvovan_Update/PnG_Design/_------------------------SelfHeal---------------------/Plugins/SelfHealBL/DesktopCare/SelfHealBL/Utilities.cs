@@ -29,7 +29,7 @@ namespace SelfHealBL
                 }
                 psInfo.Arguments = strCmdLine;
                 psInfo.UseShellExecute = false; //disable shell execution.
-                psInfo.RedirectStandardOutput = true;
+                psInfo.RedirectStandardOutput = false;
                 psInfo.CreateNoWindow = true;
                 psInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
