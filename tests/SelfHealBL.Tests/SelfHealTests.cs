@@ -53,6 +53,19 @@ namespace SelfHealBL.Tests
             Assert.Equal("PATCH-2\n", File.ReadAllText(Pending));
         }
 
+        [Fact]
+        public void ManualSelfHealRestoresThePageWhenTheAdminServiceFails()
+        {
+            Environment.SetEnvironmentVariable("PELVOVANCARE_OFFLINE", null);
+            Start(VCHostProcess.MainProcess);
+            NavigationManager page = new NavigationManager();
+
+            CrossModuleCommunication<SolveSelfHealXME>.Publish(new SolveSelfHealXME { NavigationManager = page });
+
+            Assert.True(page.Restored.WaitOne(30000));
+            Assert.False(ExternalStatus.ExternalFlag);
+        }
+
         [Theory]
         [InlineData(3, true, false)]
         [InlineData(8, false, false)]

@@ -178,7 +178,15 @@ namespace SelfHealBL
                     }
                     catch
                     {
+                        _SelfhealIsRunning = false;
                         PELVOVANCareToolkit.ExternalStatus.ExternalStatus.SetExternalFlag(false);
+                        PELVOVANCareToolkit.App.AppCore.UIDispatcher.Invoke(new Action(() =>
+                        {
+                            if (navigationManager != null)
+                            {
+                                navigationManager.RestorePluginState();
+                            }
+                        }));
                     }
                 }
             });
