@@ -123,7 +123,7 @@ namespace SelfHealBL
                             string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), @"SelfHealUpdate.exe");
                             string commandLine = manualStartvariable + _localizationSupport.GetRegionFolder();
                             string workdirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
-                            bool waitExist = true;
+                            bool waitForExit = true;
 
                             bool isVCAdminRunning = PELVOVANCare.Utilities.VCUtilities.VCCommonFunc.Instance.OpenVCAdminServic();
                             if (isVCAdminRunning)
@@ -135,7 +135,7 @@ namespace SelfHealBL
 
                                 if (SelfHealAdminProxy.WaitForEvent(ref proxy))
                                 {
-                                    result = proxy.LaunchSelfHeal(fileName, commandLine, workdirectory, waitExist);
+                                    result = proxy.LaunchSelfHeal(fileName, commandLine, workdirectory, waitForExit);
                                     proxy.Close();
                                 }
 
@@ -236,10 +236,10 @@ namespace SelfHealBL
                       string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), @"SelfHealUpdate.exe");
                       string commandLine = silentStartVariable + _localizationSupport.GetRegionFolder();
                       string workdirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
-                      bool waitExist = true;
+                      bool waitForExit = true;
                       if (ProxyIsBroken(proxy))
                           proxy = new SelfHealAdminProxy();
-                      int result = proxy.LaunchSelfHeal(fileName, commandLine, workdirectory, waitExist);
+                      int result = proxy.LaunchSelfHeal(fileName, commandLine, workdirectory, waitForExit);
 
                       proxy.Close();
                       if (result > 0 && _notification != null)

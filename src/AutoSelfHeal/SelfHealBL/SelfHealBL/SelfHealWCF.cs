@@ -31,17 +31,17 @@ namespace SelfHealBL.SelfHealWCF
             return flag;
         }
 
-        public int LaunchSelfHeal(string fileName, string commandLine, string workDirecotry, bool waitExist)
+        public int LaunchSelfHeal(string fileName, string commandLine, string workDirectory, bool waitForExit)
         {
             int result = 0;
-            if (!IsSelfHealUpdateProgram(fileName, workDirecotry))
+            if (!IsSelfHealUpdateProgram(fileName, workDirectory))
             {
                 return result;
             }
             bool lockTaken = AppCore.StateManager.RequestLock(this, LockType.SelfHeal);
             if(lockTaken)
             {
-                result = Utilities.GetEixtCodeFromProgram(fileName, commandLine, workDirecotry,waitExist);
+                result = Utilities.GetExitCodeFromProgram(fileName, commandLine, workDirectory,waitForExit);
             }
 
             if (lockTaken && AppCore.StateManager.IsLocked(LockType.SelfHeal))
@@ -90,9 +90,9 @@ namespace SelfHealBL.SelfHealWCF
             return Channel.GetPatchesByPriority(priority, cultureFolder);
         }
 
-        public int LaunchSelfHeal(string fileName, string commandLine, string workDirecotry, bool waitExist)
+        public int LaunchSelfHeal(string fileName, string commandLine, string workDirectory, bool waitForExit)
         {
-            return Channel.LaunchSelfHeal(fileName, commandLine, workDirecotry, waitExist);
+            return Channel.LaunchSelfHeal(fileName, commandLine, workDirectory, waitForExit);
         }
 
         public static bool WaitForEvent(ref SelfHealAdminProxy instance)

@@ -12,9 +12,9 @@ namespace SelfHealBL
     {
         public const string PLUGIN_BL_NAME = "SelfHealBL";
 
-        public static int GetEixtCodeFromProgram(string command, string strCmdLine, string startuppath, bool waitforWindow)
+        public static int GetExitCodeFromProgram(string command, string strCmdLine, string startuppath, bool waitForExit)
         {
-            int eixtCode = 0;
+            int exitCode = 0;
             try
             {
                 Process pp = new Process();
@@ -36,18 +36,18 @@ namespace SelfHealBL
 
                 pp.StartInfo = psInfo; //Assigns psInfo to the process
 				pp.Start();
-				if (waitforWindow)
+				if (waitForExit)
 				{
 					pp.WaitForExit();
-					eixtCode = pp.ExitCode; //Return the exit code after the exe has exited
+					exitCode = pp.ExitCode; //Return the exit code after the exe has exited
 				}
             }
             catch
             {
-                eixtCode = 0; //Return 0 as a default exit code 
+                exitCode = 0; //Return 0 as a default exit code 
             }
 
-            return eixtCode;
+            return exitCode;
         }
 
 

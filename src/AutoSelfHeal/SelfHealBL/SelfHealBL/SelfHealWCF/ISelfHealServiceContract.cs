@@ -11,6 +11,6 @@ namespace SelfHealBL.SelfHealWCF
         bool GetPatchesByPriority(Int32 priority, string cultureFolder);
 
         [OperationContract]
-        int LaunchSelfHeal(string fileName, string commandLine, string workDirecotry, bool waitExist);
+        int LaunchSelfHeal(string fileName, string commandLine, string workDirectory, bool waitForExit);
     }
 }
