@@ -17,7 +17,7 @@ namespace SelfHealBL
         const string AUTO_INSTALL_ONLY_CRITICAL_UPDATES = "AutoInstallOnlyCriticalUpdates";
         const string VAIOCARE_UPDATES = "PELVOVANCareUpdates";
         const string ENABLE_SELF_UPDATE = "EnableSelfUpdate";
-        const string VAULE = "value";
+        const string VALUE = "value";
 
         [Import]
         PELVOVANCareToolkit.Localization.ILocalizationSupport _localizationSupport;
@@ -96,7 +96,7 @@ namespace SelfHealBL
 
         public SelfHealConfigSettings RestoreConfigSetting()
         {
-            return GetDefaultSettingVaule(false);
+            return GetDefaultSettingValue(false);
         }
 
         public SelfHealConfigSettings Cancel()
@@ -123,7 +123,7 @@ namespace SelfHealBL
 
         #endregion
 
-        SelfHealConfigSettings GetDefaultSettingVaule(bool copyFlag)
+        SelfHealConfigSettings GetDefaultSettingValue(bool copyFlag)
         {
             SelfHealConfigSettings tempObj = new SelfHealConfigSettings();
             tempObj.AutoInstallUpdates = true;
@@ -146,22 +146,22 @@ namespace SelfHealBL
                     XmlNodeList list = document.GetElementsByTagName(AUTO_INSTALL_UPDATES);
                     if (null != list)
                     {
-                        tempObj.AutoInstallUpdates = Convert.ToBoolean(list[0].Attributes[VAULE].Value);
+                        tempObj.AutoInstallUpdates = Convert.ToBoolean(list[0].Attributes[VALUE].Value);
                     }
                     XmlNodeList list_critical = document.GetElementsByTagName(AUTO_INSTALL_ONLY_CRITICAL_UPDATES);
                     if (null != list_critical)
                     {
-                        tempObj.AutoInstallOnlyCriticalUpdates = Convert.ToBoolean(list_critical[0].Attributes[VAULE].Value);
+                        tempObj.AutoInstallOnlyCriticalUpdates = Convert.ToBoolean(list_critical[0].Attributes[VALUE].Value);
                     }
-                    XmlNodeList lsit_vaiocare = document.GetElementsByTagName(VAIOCARE_UPDATES);
-                    if (null != lsit_vaiocare)
+                    XmlNodeList list_vaiocare = document.GetElementsByTagName(VAIOCARE_UPDATES);
+                    if (null != list_vaiocare)
                     {
-                        tempObj.PELVOVANCareUpdates = Convert.ToBoolean(lsit_vaiocare[0].Attributes[VAULE].Value);
+                        tempObj.PELVOVANCareUpdates = Convert.ToBoolean(list_vaiocare[0].Attributes[VALUE].Value);
                     }
                     XmlNodeList list_selfupdate = document.GetElementsByTagName(ENABLE_SELF_UPDATE);
                     if (null != list_selfupdate)
                     {
-                        tempObj.EnableSelfUpdate = Convert.ToBoolean(list_selfupdate[0].Attributes[VAULE].Value);
+                        tempObj.EnableSelfUpdate = Convert.ToBoolean(list_selfupdate[0].Attributes[VALUE].Value);
                     }
                     if (copyFlag)
                     {
@@ -191,22 +191,22 @@ namespace SelfHealBL
                     {
                         if (reader.Name == AUTO_INSTALL_UPDATES)
                         {
-                            string attribute = string.Format("{0}", reader[VAULE] ?? false.ToString());
+                            string attribute = string.Format("{0}", reader[VALUE] ?? false.ToString());
                             tempObj.AutoInstallUpdates = bool.Parse(attribute);
                         }
                         if (reader.Name == AUTO_INSTALL_ONLY_CRITICAL_UPDATES)
                         {
-                            string attribute = string.Format("{0}", reader[VAULE] ?? false.ToString());
+                            string attribute = string.Format("{0}", reader[VALUE] ?? false.ToString());
                             tempObj.AutoInstallOnlyCriticalUpdates = bool.Parse(attribute);
                         }
                         if (reader.Name == VAIOCARE_UPDATES)
                         {
-                            string attribute = string.Format("{0}", reader[VAULE] ?? false.ToString());
+                            string attribute = string.Format("{0}", reader[VALUE] ?? false.ToString());
                             tempObj.PELVOVANCareUpdates = bool.Parse(attribute);
                         }
                         if (reader.Name == ENABLE_SELF_UPDATE)
                         {
-                            string attribute = string.Format("{0}", reader[VAULE] ?? false.ToString());
+                            string attribute = string.Format("{0}", reader[VALUE] ?? false.ToString());
                             tempObj.EnableSelfUpdate = bool.Parse(attribute);
                         }
                     }
@@ -219,7 +219,7 @@ namespace SelfHealBL
             {
                 try
                 {
-                    tempObj = GetDefaultSettingVaule(true);
+                    tempObj = GetDefaultSettingValue(true);
                 }
                 catch { }
             }
@@ -248,10 +248,10 @@ namespace SelfHealBL
 
                     if (null != next && next.FirstChild2())
                     {
-                        next = SetChildNodeVaule(next, autoInstallUpdate);
-                        next = SetChildNodeVaule(next, criticalUpdate);
-                        next = SetChildNodeVaule(next, pelvovanCareUpdate);
-                        next = SetChildNodeVaule(next, selfUpdate);
+                        next = SetChildNodeValue(next, autoInstallUpdate);
+                        next = SetChildNodeValue(next, criticalUpdate);
+                        next = SetChildNodeValue(next, pelvovanCareUpdate);
+                        next = SetChildNodeValue(next, selfUpdate);
                     }
                     configFile.GetRoot2();
 
@@ -261,14 +261,14 @@ namespace SelfHealBL
             catch { }
         }
 
-        PELVOVANCare.Utilities.KeyUtilities.XMLWrapper SetChildNodeVaule(PELVOVANCare.Utilities.KeyUtilities.XMLWrapper xml, string value)
+        PELVOVANCare.Utilities.KeyUtilities.XMLWrapper SetChildNodeValue(PELVOVANCare.Utilities.KeyUtilities.XMLWrapper xml, string value)
         {
             if (xml != null)
             {
 
                 if (!String.IsNullOrEmpty(value))
                 {
-                    xml.UpdateAttribute(VAULE, value);
+                    xml.UpdateAttribute(VALUE, value);
                 }
                 xml = xml.NextSibling();
             }
