@@ -28,14 +28,14 @@ namespace SelfHealBL
         [Import]
         PELVOVANCareToolkit.HighPrivilegeCommonFunc.IHighPrivilegeCommonFunc _commonFunc = null;
         [Import]
-        PELVOVANCareToolkit.APIs.ILaunchBrowser _launchBrower = null;        
+        PELVOVANCareToolkit.APIs.ILaunchBrowser _launchBrowser = null;        
         [Import]
         System.Lazy<PELVOVANCareToolkit.UserAccessControl.UserAccessControl> _userAccessControl = null;
 
         const string manualStartvariable = "manual+";
         const string silentStartVariable = "silence+";
         bool _SelfhealIsRunning = false;
-        Priority _pathPriority = Priority.All;
+        Priority _patchPriority = Priority.All;
         
         public SelfHeal()
         {
@@ -54,9 +54,9 @@ namespace SelfHealBL
 				_commonFunc = PELVOVANCareToolkit.App.AppCore.ApplicationService.GetInstanceOf<PELVOVANCareToolkit.HighPrivilegeCommonFunc.IHighPrivilegeCommonFunc>();
 		    }
 
-			if (_launchBrower == null)
+			if (_launchBrowser == null)
 			{
-				_launchBrower = PELVOVANCareToolkit.App.AppCore.ApplicationService.GetInstanceOf<PELVOVANCareToolkit.APIs.ILaunchBrowser>();
+				_launchBrowser = PELVOVANCareToolkit.App.AppCore.ApplicationService.GetInstanceOf<PELVOVANCareToolkit.APIs.ILaunchBrowser>();
 			}
         }
 
@@ -94,16 +94,16 @@ namespace SelfHealBL
                 }
                 else
                 {
-                    bool IsTaskAleadyExist = false;
+                    bool IsTaskAlreadyExist = false;
                     Process[] selfhealupdate = Process.GetProcessesByName("SelfHealUpdate");
                     foreach (Process SoftwareUpdateProcess in selfhealupdate)
                     {
-                        IsTaskAleadyExist = true;
+                        IsTaskAlreadyExist = true;
                         break;
                     }
-                    if (!IsTaskAleadyExist)
+                    if (!IsTaskAlreadyExist)
                     {
-                        if (!_launchBrower.IsConnectionAllowed(true, true))
+                        if (!_launchBrowser.IsConnectionAllowed(true, true))
                         {
                             PELVOVANCareToolkit.App.AppCore.UIDispatcher.Invoke(new Action(() =>
                             {
@@ -117,7 +117,7 @@ namespace SelfHealBL
                     }
                     try  
                     {
-                        if (!IsTaskAleadyExist)
+                        if (!IsTaskAlreadyExist)
                         {
                             PELVOVANCareToolkit.ExternalStatus.ExternalStatus.SetExternalFlag(true);
                             string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), @"SelfHealUpdate.exe");
@@ -148,8 +148,8 @@ namespace SelfHealBL
 
                                     PublishInstalledUpdate();
 
-                                    string text_v = GetStringResource("14.01_Notification_3");
-                                    _notification.NotifyUserAsync(false, text_v, "ViewHistory", NotificationType.Shortcut);
+                                    string text_installed = GetStringResource("14.01_Notification_3");
+                                    _notification.NotifyUserAsync(false, text_installed, "ViewHistory", NotificationType.Shortcut);
                                 }
                                 _SelfhealIsRunning = false;
                             }
@@ -208,7 +208,7 @@ namespace SelfHealBL
                       return;
                   if (!IsRunAutoSelfHeal())
                       return;
-                  if (!_launchBrower.IsConnectionAllowed(false,false))
+                  if (!_launchBrowser.IsConnectionAllowed(false,false))
                       return;
 
                   bool isVCAdminRunning = PELVOVANCare.Utilities.VCUtilities.VCCommonFunc.Instance.OpenVCAdminServic();
@@ -219,7 +219,7 @@ namespace SelfHealBL
 
                       if (SelfHealAdminProxy.WaitForEvent(ref proxy))
                       {
-                          HasRecommendPatch = proxy.GetPatchesByPriority((int)_pathPriority, _localizationSupport.GetCurrentCultureName());
+                          HasRecommendPatch = proxy.GetPatchesByPriority((int)_patchPriority, _localizationSupport.GetCurrentCultureName());
                       }
 
                       if (HasRecommendPatch == false)
@@ -230,8 +230,8 @@ namespace SelfHealBL
                         _notification = PELVOVANCareToolkit.App.AppCore.ApplicationService.GetInstanceOf<PELVOVANCareToolkit.APIs.INotification>();
                       }
                       
-                      string text_akari = GetStringResource("14.01_Notification_19");
-                      _notification.NotifyUserAsync(false, text_akari, "", NotificationType.Passive);
+                      string text_installing = GetStringResource("14.01_Notification_19");
+                      _notification.NotifyUserAsync(false, text_installing, "", NotificationType.Passive);
 
                       string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), @"SelfHealUpdate.exe");
                       string commandLine = silentStartVariable + _localizationSupport.GetRegionFolder();
@@ -244,8 +244,8 @@ namespace SelfHealBL
                       proxy.Close();
                       if (result > 0 && _notification != null)
                       {
-                          string text_v = GetStringResource("14.01_Notification_3");
-                          _notification.NotifyUserAsync(false, text_v, "ViewHistory", NotificationType.Passive);
+                          string text_installed = GetStringResource("14.01_Notification_3");
+                          _notification.NotifyUserAsync(false, text_installed, "ViewHistory", NotificationType.Passive);
                       }
                   }
               }
@@ -327,9 +327,9 @@ namespace SelfHealBL
                     }
 
                     if (config.AutoInstallOnlyCriticalUpdates)
-                        _pathPriority = Priority.Critical;
+                        _patchPriority = Priority.Critical;
                     else
-                        _pathPriority = Priority.All;
+                        _patchPriority = Priority.All;
 
                     DateTime systemDate = DateTime.Now;
                     string stringSystemDate = String.Format("{0}/{1:D2}/{2:D2} {3:D2}:{4:D2}:{5:D2}",
