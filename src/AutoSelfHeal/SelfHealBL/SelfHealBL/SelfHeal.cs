@@ -120,9 +120,9 @@ namespace SelfHealBL
                         if (!IsTaskAlreadyExist)
                         {
                             PELVOVANCareToolkit.ExternalStatus.ExternalStatus.SetExternalFlag(true);
-                            string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), @"SelfHealUpdate.exe");
+                            string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SelfHealUpdate.exe");
                             string commandLine = manualStartvariable + _localizationSupport.GetRegionFolder();
-                            string workdirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                            string workdirectory = AppDomain.CurrentDomain.BaseDirectory;
                             bool waitForExit = true;
 
                             bool isVCAdminRunning = PELVOVANCare.Utilities.VCUtilities.VCCommonFunc.Instance.OpenVCAdminServic();
@@ -233,9 +233,9 @@ namespace SelfHealBL
                       string text_installing = GetStringResource("14.01_Notification_19");
                       _notification.NotifyUserAsync(false, text_installing, "", NotificationType.Passive);
 
-                      string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), @"SelfHealUpdate.exe");
+                      string fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"SelfHealUpdate.exe");
                       string commandLine = silentStartVariable + _localizationSupport.GetRegionFolder();
-                      string workdirectory = AppDomain.CurrentDomain.BaseDirectory.ToString();
+                      string workdirectory = AppDomain.CurrentDomain.BaseDirectory;
                       bool waitForExit = true;
                       if (ProxyIsBroken(proxy))
                           proxy = new SelfHealAdminProxy();
@@ -363,7 +363,7 @@ namespace SelfHealBL
 
         void PublishInstalledUpdate()
         {
-            string id = (0).ToString();
+            string id = "0";
             string parameter = "-historychanged";
             string[] args = new string[2] { parameter, id };
             PELVOVANCareToolkit.PubSub.CommandLineParametersXME publisher = new PELVOVANCareToolkit.PubSub.CommandLineParametersXME();

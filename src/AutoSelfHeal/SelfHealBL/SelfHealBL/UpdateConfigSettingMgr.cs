@@ -47,7 +47,6 @@ namespace SelfHealBL
             {
                 if (null == _configSettingTemp)
                 {
-                    _configSettingTemp = new SelfHealConfigSettings();
                     _configSettingTemp = ParseConfigurationFile();
                     tempObj.AutoInstallUpdates = _configSettingTemp.AutoInstallUpdates;
                     tempObj.AutoInstallOnlyCriticalUpdates = _configSettingTemp.AutoInstallOnlyCriticalUpdates;

@@ -21,7 +21,7 @@ namespace SelfHealBL
                 ProcessStartInfo psInfo = new ProcessStartInfo(command);
                 if (startuppath == "")
                 {
-                    psInfo.WorkingDirectory = Directory.GetCurrentDirectory().ToString();
+                    psInfo.WorkingDirectory = Directory.GetCurrentDirectory();
                 }
                 else
                 {
